@@ -85,8 +85,19 @@ namespace SesiStudioWrapper
             // Start the Node.js server
             StartNodeServer();
 
-            // Open browser on first launch
-            OpenStudio(null, null);
+            // Open browser on first launch, unless the server failed to start and Exit has run
+            if (IsRunning)
+            {
+                OpenStudio(null, null);
+            }
+        }
+
+        /// <summary>
+        /// False once Exit has run, as it does when the server fails to start.
+        /// </summary>
+        internal bool IsRunning
+        {
+            get { return trayIcon.Visible; }
         }
 
         private void StartNodeServer()
@@ -464,7 +475,12 @@ namespace SesiStudioWrapper
                     return;
                 }
 
-                Application.Run(new StudioApplicationContext(fileToOpen));
+                StudioApplicationContext context = new StudioApplicationContext(fileToOpen);
+                // A context whose start failed has already exited; Run would wait for it forever.
+                if (context.IsRunning)
+                {
+                    Application.Run(context);
+                }
             }
         }
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -44,6 +45,9 @@ namespace SesiStudioWrapper.Tests
         {
             Type program = Launcher.GetType("SesiStudioWrapper.Program");
             program.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { args });
+            // The launcher's process would end here. Under Mono the test's thread still owns Main's
+            // Mutex, which is let go.
+            using (Mutex mutex = Mutex.OpenExisting("SesiStudioTrayMutex")) mutex.ReleaseMutex();
         }
 
         static bool Answers()
@@ -76,6 +80,22 @@ namespace SesiStudioWrapper.Tests
             string browser = Assert.Single(Browsers());
             Assert.StartsWith("--app=http://localhost:3050/?open=proj%2Fa.sesi ", browser);
             Assert.True(Closed());
+        }
+
+        [Fact]
+        public void StartWithoutInterpreterShowsWhyAndOpensNoWindow()
+        {
+            SetPath();
+            string shown = null;
+            using (var timer = new System.Windows.Forms.Timer { Interval = 300 })
+            {
+                timer.Tick += (s, e) => { foreach (Form box in Application.OpenForms.Cast<Form>().ToArray()) { shown = box.Text; box.Close(); } };
+                timer.Start();
+                Main();
+            }
+
+            Assert.Equal("Sesi Required", shown);
+            Assert.Empty(Browsers());
         }
     }
 }

@@ -200,6 +200,12 @@ namespace SesiStudioWrapper
                 startInfo.EnvironmentVariables[(string)env.Key] = (string)env.Value;
             }
 
+            // A restart replaces the stopped process, so its handle and stream readers are released.
+            if (nodeProcess != null)
+            {
+                nodeProcess.Dispose();
+            }
+
             try
             {
                 nodeProcess = new Process { StartInfo = startInfo };

@@ -11,10 +11,10 @@ namespace SesiStudioWrapper
     internal class StudioApplicationContext : ApplicationContext
     {
         /// <summary>
-        /// The server script must listen on this port. The port probe, the browser URL and
-        /// Program's literal 3050 all assume it.
+        /// The server script must listen on this port. The port probe, the browser URLs and
+        /// the second launch's request all use it.
         /// </summary>
-        private const int Port = 3050;
+        internal const int Port = 3050;
         private NotifyIcon trayIcon;
         private Process nodeProcess;
         private string studioDir;
@@ -252,7 +252,7 @@ namespace SesiStudioWrapper
                 return;
             }
 
-            // Wait up to 10 seconds for port 3050 to open
+            // Wait up to 10 seconds for the port to open
             bool openedSuccessfully = false;
             // The probe runs 20 times with 500 ms between tries, about 10 s. Each probe can also
             // wait 200 ms, so the worst case is near 14 s, and the UI thread is blocked
@@ -521,10 +521,8 @@ namespace SesiStudioWrapper
                 {
                     using (WebClient wc = new WebClient())
                     {
-                        // The port here repeats the Port constant in StudioApplicationContext, so
-                        // the two must change together. If this request fails, a plain studio
-                        // window opens without the file.
-                        wc.DownloadString(string.Format("http://localhost:3050/api/open?file={0}", Uri.EscapeDataString(fileToOpen)));
+                        // If this request fails, a plain studio window opens without the file.
+                        wc.DownloadString(string.Format("http://localhost:{0}/api/open?file={1}", StudioApplicationContext.Port, Uri.EscapeDataString(fileToOpen)));
                     }
                     return;
                 }
@@ -555,7 +553,7 @@ namespace SesiStudioWrapper
                 ProcessStartInfo psi = new ProcessStartInfo
                 {
                     FileName = browserPath,
-                    Arguments = string.Format("--app=http://localhost:3050 --user-data-dir=\"{0}\" --window-size=1200,800", userDataDir),
+                    Arguments = string.Format("--app=http://localhost:{0} --user-data-dir=\"{1}\" --window-size=1200,800", StudioApplicationContext.Port, userDataDir),
                     UseShellExecute = false
                 };
                 System.Diagnostics.Process.Start(psi);
@@ -564,7 +562,7 @@ namespace SesiStudioWrapper
             {
                 try
                 {
-                    System.Diagnostics.Process.Start("http://localhost:3050");
+                    System.Diagnostics.Process.Start(string.Format("http://localhost:{0}", StudioApplicationContext.Port));
                 }
                 catch { }
             }

@@ -134,8 +134,7 @@ namespace SesiStudioWrapper
             }
             else
             {
-                bool inPath = IsInPath("sesi.exe");
-                if (inPath)
+                if (IsInPath("sesi.exe"))
                 {
                     // A bare name is resolved through the system search path, since
                     // UseShellExecute is false.

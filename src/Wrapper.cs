@@ -439,17 +439,17 @@ namespace SesiStudioWrapper
             Application.SetCompatibleTextRenderingDefault(false);
 
             string portableRoot = AppDomain.CurrentDomain.BaseDirectory;
-            string subDir = Path.Combine(portableRoot, "sesi-studio");
-            if (!File.Exists(Path.Combine(subDir, "studio.sesi")))
+            string studioDir = Path.Combine(portableRoot, "sesi-studio");
+            if (!File.Exists(Path.Combine(studioDir, "studio.sesi")))
             {
-                subDir = portableRoot;
+                studioDir = portableRoot;
             }
             
             string parentDir = Path.GetDirectoryName(portableRoot.TrimEnd(Path.DirectorySeparatorChar));
             // This must match the working directory that StartNodeServer picks, because file paths
             // are sent relative to it. For example, with the launcher and studio.sesi in
             // C:\Sesi\studio, C:\Sesi\proj\a.sesi becomes "proj/a.sesi".
-            string studioDir = (subDir == portableRoot && parentDir != null) ? parentDir : portableRoot;
+            string workingDir = (studioDir == portableRoot && parentDir != null) ? parentDir : portableRoot;
             
             string fileToOpen = null;
             if (args.Length > 0 && !string.IsNullOrEmpty(args[0]))
@@ -457,7 +457,7 @@ namespace SesiStudioWrapper
                 try
                 {
                     string fullPath = Path.GetFullPath(args[0]);
-                    fileToOpen = GetRelativePath(fullPath, studioDir);
+                    fileToOpen = GetRelativePath(fullPath, workingDir);
                 }
                 catch
                 {

@@ -299,15 +299,15 @@ namespace SesiStudioWrapper
 
             try
             {
-                Process p = System.Diagnostics.Process.Start(psi);
+                Process p = Process.Start(psi);
                 if (p != null)
                 {
                     // This counts only windows started with a process handle. When the last one
                     // exits, the whole launcher exits and kills the server.
-                    System.Threading.Interlocked.Increment(ref activeBrowserWindows);
+                    Interlocked.Increment(ref activeBrowserWindows);
                     p.EnableRaisingEvents = true;
                     p.Exited += (s, ev) => {
-                        if (System.Threading.Interlocked.Decrement(ref activeBrowserWindows) <= 0)
+                        if (Interlocked.Decrement(ref activeBrowserWindows) <= 0)
                         {
                             // Exited fires on a pool thread, so Exit is marshalled to the UI
                             // thread that owns the tray icon.
@@ -324,7 +324,7 @@ namespace SesiStudioWrapper
                 {
                     // The default-browser fallback is not counted, so closing that window never
                     // exits the launcher.
-                    System.Diagnostics.Process.Start(url);
+                    Process.Start(url);
                 }
                 catch (Exception ex)
                 {
@@ -555,13 +555,13 @@ namespace SesiStudioWrapper
                     Arguments = string.Format("--app=http://localhost:{0} --user-data-dir=\"{1}\" --window-size=1200,800", StudioApplicationContext.Port, userDataDir),
                     UseShellExecute = false
                 };
-                System.Diagnostics.Process.Start(psi);
+                Process.Start(psi);
             }
             catch
             {
                 try
                 {
-                    System.Diagnostics.Process.Start(string.Format("http://localhost:{0}", StudioApplicationContext.Port));
+                    Process.Start(string.Format("http://localhost:{0}", StudioApplicationContext.Port));
                 }
                 catch { }
             }
